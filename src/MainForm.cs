@@ -13,7 +13,7 @@ namespace VelmeNex
     public sealed class MainForm : Form
     {
         // ── Remote version-check URL (raw file from GitHub repo) ────────────
-        private const string VERSION_URL =
+        private static readonly string VERSION_URL = Environment.GetEnvironmentVariable("VELMENEX_VERSION_URL") ??
             "https://raw.githubusercontent.com/sample-owner/pellavik-releases/main/version.json";
 
         // version.json schema:
