@@ -390,10 +390,7 @@ namespace VelmeNex
                 Invoke(new Action(() => { bar.SetValue(0.93); }));
 
                 // Close running instance if any
-                foreach (var p in System.Diagnostics.Process.GetProcessesByName("PellavikCapture"))
-                {
-                    try { p.Kill(); p.WaitForExit(5000); } catch { }
-                }
+                CloseRunning();
                 await Task.Delay(800);
 
                 var exePath = Path.Combine(installDir, EXE_NAME);
@@ -511,6 +508,29 @@ namespace VelmeNex
                 }
             }
             catch { }
+        }
+
+        // Undoes what OnAction did: "VelmeNex.exe /uninstall", the UninstallString above.
+        // VelmeNex.exe itself stays, as it is the program running.
+        internal void Uninstall()
+        {
+            CloseRunning();
+            SetStartup(false, ExePath);
+            string desktopLnk = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Pellavik Capture.lnk");
+            string startMenuLnk = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Pellavik", "Pellavik Capture.lnk");
+            foreach (var f in new[] { desktopLnk, startMenuLnk, ExePath, VerPath })
+                if (File.Exists(f)) File.Delete(f);
+            Registry.CurrentUser.DeleteSubKeyTree(UNINSTALL_KEY, false);
+        }
+
+        private static void CloseRunning()
+        {
+            foreach (var p in System.Diagnostics.Process.GetProcessesByName("PellavikCapture"))
+            {
+                try { p.Kill(); p.WaitForExit(5000); } catch { }
+            }
         }
 
         private void CreateShortcut(string lnkPath, string targetPath, string workDir)
