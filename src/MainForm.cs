@@ -450,7 +450,12 @@ namespace VelmeNex
             {
                 SetStatus("Installation failed");
                 SetDetail(ex.Message);
-                Invoke(new Action(() => { bar.Visible = false; }));
+                Invoke(new Action(() => {
+                    bar.Visible = false;
+                    pnlInstallLocation.Visible = _firstInstall;
+                    pnlOptions.Visible = _firstInstall;
+                    btnAction.Visible = true;
+                }));
             }
         }
 

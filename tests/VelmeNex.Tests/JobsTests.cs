@@ -203,11 +203,11 @@ namespace VelmeNex.Tests
         }
 
         [Fact]
-        public void DownloadError_ShowsInstallationFailed_AndHidesTheBar()
+        public void DownloadError_ShowsInstallationFailed_HidesTheBar_AndOffersInstallAgain()
         {
             Installed(null);
             _manifest = "{ \"version\": \"1.0.0\", \"url\": \"" + Host + "missing.exe\" }";
-            bool clicked = false, barHidden = false;
+            bool clicked = false, barHidden = false, offeredAgain = false;
             Run(form =>
             {
                 if (!clicked && Shows(form, "Install Pellavik Capture"))
@@ -219,10 +219,12 @@ namespace VelmeNex.Tests
                 else if (Shows(form, "Installation failed"))
                 {
                     barHidden = !All(form).OfType<RedProgressBar>().Single().Visible;
+                    offeredAgain = Shows(form, "Install") && All(form).OfType<TextBox>().Single().Visible;
                     form.Close();
                 }
             });
             Assert.True(barHidden);
+            Assert.True(offeredAgain);
         }
 
         [Fact]
