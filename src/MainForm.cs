@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -58,7 +57,7 @@ namespace VelmeNex
 
                 try
                 {
-                    using (var uk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UNINSTALL_KEY))
+                    using (var uk = Registry.CurrentUser.OpenSubKey(UNINSTALL_KEY))
                     {
                         var p = uk?.GetValue("InstallLocation") as string;
                         if (!string.IsNullOrEmpty(p)) return p;
